@@ -324,7 +324,6 @@ internal class MainForm : Form
             Location = new Point(100, 187),
             Size = new Size(300, 26),
             CharacterCasing = CharacterCasing.Upper,
-            PlaceholderText = "粘贴或输入激活码",
         };
         _btnActivate = new Button
         {
@@ -1009,7 +1008,6 @@ internal class MainForm : Form
             {
                 Location = new Point(180, y),
                 Width = 300,
-                PlaceholderText = "http://192.168.1.10:8080(留空 = 不联管理端)",
             };
             page.Controls.Add(_txtServerUrl);
             _lblServerState = new Label
@@ -1037,7 +1035,6 @@ internal class MainForm : Form
         {
             Location = new Point(180, y),
             Width = 520,
-            PlaceholderText = "留空 = 用安装目录自带的 model 文件夹",
         };
         _txtModelDir.TextChanged += (_, _) => RefreshModelHint();
         page.Controls.Add(_txtModelDir);

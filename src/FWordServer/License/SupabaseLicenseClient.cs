@@ -149,7 +149,7 @@ public class SupabaseLicenseClient
 
             req.Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
             using var resp = await _http.SendAsync(req, ct);
-            string text = await resp.Content.ReadAsStringAsync(ct);
+            string text = await resp.Content.ReadAsStringAsync();
             // The body is read before the status check, but a non-2xx error message reports only
             // the status code.
             if (!resp.IsSuccessStatusCode)
