@@ -1,6 +1,7 @@
 using FWord.Contracts;
 using FWordClient.Config;
 using FWordClient.Storage;
+using FWordClient.UI;
 using NAudio.Wave;
 
 namespace FWordClient.Tests;
@@ -55,6 +56,11 @@ public class StorageTests
 
         active.Word = "投诉";
         Assert.Equal(new[] { "tou2", "su4" }, active.Syllables);
+
+        // The keyword grid edits the objects in place: the snapshot before saving still holds the saved list.
+        var before = store.Snapshot();
+        store.Save();
+        Assert.Contains("删除 退款", KeywordDiff.Describe(before, store.Snapshot()));
     }
 
     [Fact]
