@@ -6,14 +6,9 @@ namespace NAudio.Wave;
 
 public struct WaveInCapabilities
 {
-    internal WaveInCapabilities(string productName, int channels)
-    {
-        ProductName = productName;
-        Channels = channels;
-    }
+    internal WaveInCapabilities(string productName) => ProductName = productName;
 
     public string ProductName { get; }
-    public int Channels { get; }
 }
 
 public static class WaveIn
@@ -35,7 +30,7 @@ public static class WaveIn
     {
         var file = MicFile;
         if (file == null || devNumber != 0) throw new InvalidOperationException(NoDevice);
-        return new WaveInCapabilities($"WAV 麦克风({Path.GetFileName(file)})", 1);
+        return new WaveInCapabilities($"WAV 麦克风({Path.GetFileName(file)})");
     }
 }
 

@@ -4,13 +4,8 @@ namespace SherpaOnnx;
 
 public class SpeechSegment
 {
-    internal SpeechSegment(int start, float[] samples)
-    {
-        Start = start;
-        Samples = samples;
-    }
+    internal SpeechSegment(float[] samples) => Samples = samples;
 
-    public int Start { get; }
     public float[] Samples { get; }
 }
 
@@ -21,7 +16,7 @@ public class VoiceActivityDetector : IDisposable
     private readonly List<float> _pending = new();
     private readonly Queue<SpeechSegment> _done = new();
     private List<float>? _segment;
-    private int _segmentStart, _speechEnd, _silence, _position;
+    private int _speechEnd, _silence;
 
     public VoiceActivityDetector(VadModelConfig config, float bufferSizeInSeconds)
     {
@@ -54,13 +49,10 @@ public class VoiceActivityDetector : IDisposable
         double energy = 0;
         for (var i = 0; i < _window; i++) energy += _pending[offset + i] * _pending[offset + i];
         var speech = Math.Sqrt(energy / _window) >= _rms;
-        var start = _position;
-        _position += _window;
         if (_segment == null)
         {
             if (!speech) return;
             _segment = new List<float>();
-            _segmentStart = start;
         }
         _segment.AddRange(_pending.GetRange(offset, _window));
         if (speech)
@@ -84,7 +76,7 @@ public class VoiceActivityDetector : IDisposable
     private void EndSegment()
     {
         if (_segment != null && _speechEnd >= _minSpeech)
-            _done.Enqueue(new SpeechSegment(_segmentStart, _segment.GetRange(0, _speechEnd).ToArray()));
+            _done.Enqueue(new SpeechSegment(_segment.GetRange(0, _speechEnd).ToArray()));
         _segment = null;
         _speechEnd = _silence = 0;
     }
