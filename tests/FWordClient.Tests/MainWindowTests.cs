@@ -4,6 +4,7 @@ using FWordClient.UI;
 
 namespace FWordClient.Tests;
 
+[Collection("Registry")]
 public class MainWindowTests
 {
     [Theory]

@@ -4,6 +4,8 @@ using static FWordClient.Config.TrialGuard;
 
 namespace FWordClient.Tests;
 
+// Mono's registry is not safe for a key read and deleted at once.
+[Collection("Registry")]
 public class TrialGuardTests
 {
     [Fact]
