@@ -4,7 +4,6 @@ using FWordClient.UI;
 
 namespace FWordClient.Tests;
 
-[Collection("Registry")]
 public class MainWindowTests
 {
     [Theory]

@@ -4,7 +4,8 @@ namespace FWordClient.Tests;
 
 /// <summary>
 /// The data folder (XDG_CONFIG_HOME), the user registry (HOME) and the machine registry (MONO_REGISTRY_PATH)
-/// of the test host are private folders set by test.runsettings; this empties them before any test runs.
+/// of the test host are private folders set by test.runsettings and emptied before each run (the
+/// EmptyTestHome target); this refuses to run the tests against the real ones.
 /// </summary>
 internal static class TestEnv
 {
@@ -15,8 +16,5 @@ internal static class TestEnv
     {
         if (Environment.GetEnvironmentVariable("HOME") != Home)
             throw new InvalidOperationException("Run the tests with test.runsettings (dotnet test does): HOME must be " + Home);
-        Directory.CreateDirectory(Home);
-        foreach (var dir in Directory.GetDirectories(Home))
-            Directory.Delete(dir, true);
     }
 }

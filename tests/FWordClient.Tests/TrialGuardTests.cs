@@ -4,8 +4,6 @@ using static FWordClient.Config.TrialGuard;
 
 namespace FWordClient.Tests;
 
-// Mono's registry is not safe for a key read and deleted at once.
-[Collection("Registry")]
 public class TrialGuardTests
 {
     [Fact]
