@@ -1499,6 +1499,7 @@ internal class MainForm : Form
         catch (Exception ex)
         {
             RunLog.Error("重启引擎失败", ex);
+            StopRun();
             ShowError(ex);
         }
     }
@@ -1572,10 +1573,11 @@ internal class MainForm : Form
             _pipeline.Hit += OnHit;
             _pipeline.TextUpdated += OnTextUpdated;
             _pipeline.LevelUpdated += OnLevelUpdated;
-            _pipeline.Failed += (_, ex) => BeginInvoke(new Action(() =>
+            _pipeline.Failed += (sender, ex) => BeginInvoke(new Action(() =>
             {
                 RunLog.Error("识别流程出错", ex);
                 ReportMic(false, ex.Message);
+                if (sender == _pipeline) StopRun();
                 ShowError(ex);
             }));
             _pipeline.Start();
