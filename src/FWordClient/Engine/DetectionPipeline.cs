@@ -48,10 +48,11 @@ internal sealed class DetectionPipeline : IDisposable
     /// </summary>
     private readonly Dictionary<string, DateTime> _lastAlert = new();
     /// <summary>
-    /// Set by the capture thread when speech reaches the streaming recognizer; cleared once a reset
-    /// marker is queued or an endpoint is seen, so only one marker goes out per silence.
+    /// Whether the streaming recognizer may hold text not yet flushed: set by the capture thread when
+    /// speech is queued and by the worker for each block it feeds without an endpoint; cleared once a
+    /// reset marker is queued or an endpoint is seen, so a silence sends no marker when nothing is left.
     /// </summary>
-    private bool _streamDirty;
+    private volatile bool _streamDirty;
     private int _recognizedSeq;     // 转写顺序号(每次 Start 从 1 起)
 
     public DetectionPipeline(AppSettings settings, KeywordStore keywords)
@@ -241,6 +242,8 @@ internal sealed class DetectionPipeline : IDisposable
                     // decides whether another reset marker is sent.
                     _streamDirty = false;
                 }
+                // Blocks queued behind an endpoint were marked before the clear above.
+                else _streamDirty = true;
             }
         }
         catch (OperationCanceledException) { }
