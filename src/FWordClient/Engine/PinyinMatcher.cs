@@ -137,7 +137,7 @@ internal static class PinyinMatcher
         var o = (options ?? MatcherOptions.Default).Effective();
         // A per-keyword override wins over the options, even in Legacy mode.
         var maxGap = maxGapOverride ?? o.MaxGapFor(keyword.Count);
-        bool anyExact = o.ShortWordNeedsExact && keyword.Count <= o.ShortWordSyllables;
+        bool needsExact = o.ShortWordNeedsExact && keyword.Count <= o.ShortWordSyllables;
         double best = 0;
         for (int start = 0; start < input.Count; start++)
         {
@@ -145,7 +145,7 @@ internal static class PinyinMatcher
             if (firstSim < o.MinSyllable) continue;                 // 首音节不够像则跳过
             double total = firstSim;                                 // 相似度累加
             double multProduct = firstSim;                           // 相似度连乘(MultiplyWhenNoExact 用)
-            int secondExact = IsExactSyllable(input[start], keyword[0]) ? 1 : 0;
+            int exactCount = IsExactSyllable(input[start], keyword[0]) ? 1 : 0;
             int inputPos = start + 1;
             int gapUsed = 0;
             bool ok = true;
@@ -167,16 +167,16 @@ internal static class PinyinMatcher
                     }
                 }
                 if (foundInput < 0) { ok = false; break; }
-                if (IsExactSyllable(input[foundInput], keyword[kwIdx])) secondExact++;
+                if (IsExactSyllable(input[foundInput], keyword[kwIdx])) exactCount++;
                 total += foundSim;
                 multProduct *= foundSim;
                 inputPos = foundInput + 1;
             }
             if (!ok) continue;
-            if (anyExact && secondExact == 0) continue;              // 短词必须至少一个音节完全一致
+            if (needsExact && exactCount == 0) continue;             // 短词必须至少一个音节完全一致
             // E.g. two syllables at 0.8 and 0.9 with no exact one score 0.72 instead of the mean
             // 0.85; each skipped syllable then multiplies by GapPenalty.
-            var score = (o.MultiplyWhenNoExact && secondExact == 0 ? multProduct : total / keyword.Count)
+            var score = (o.MultiplyWhenNoExact && exactCount == 0 ? multProduct : total / keyword.Count)
                         * Math.Pow(o.GapPenalty, gapUsed);
             if (score > best) best = score;
         }
