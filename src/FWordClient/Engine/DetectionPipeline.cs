@@ -311,7 +311,7 @@ internal sealed class DetectionPipeline : IDisposable
             _transcript?.Gated(now, dur, rms, _gate.EffectiveThreshold);
             return;
         }
-        var text = _sv!.Recognize(seg, 16000);
+        var text = _sv!.Recognize(seg, SenseVoiceEngine.SampleRate);
         if (string.IsNullOrEmpty(text))
         {
             _transcript?.Empty(now, dur);

@@ -19,7 +19,7 @@ internal class MatcherOptions
     public double MinSyllable { get; set; } = 0.55;
 
     /// <summary>声调不一致时相似度上限。</summary>
-    public double ToneCap { get; set; } = 0.6;
+    public double ToneCap { get; set; } = PinyinMatcher.DefaultToneCap;
 
     /// <summary>不超过这么多音节的关键词算短词。</summary>
     public int ShortWordSyllables { get; set; } = 2;

@@ -44,7 +44,7 @@ internal sealed class SenseVoiceEngine : IDisposable
     public bool HotwordsActive => false;
 
     /// <summary>整段识别一段 16 kHz 单声道 PCM,返回识别文本。</summary>
-    public string Recognize(float[] samples, int sampleRate = 16000)
+    public string Recognize(float[] samples, int sampleRate = SampleRate)
     {
         if (samples == null || samples.Length == 0) return string.Empty;
         // A new stream per segment, so no context carries over between segments.
